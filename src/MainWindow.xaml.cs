@@ -255,9 +255,19 @@ namespace PwConverter
             }
         }
 
+        /// <summary>
+        /// Shows the trial runs left while not registered, and nothing once registered.
+        /// </summary>
         private void ShowRegisterInfo()
         {
-
+            if (TaskSetting.CheckRegisted())
+            {
+                m_WarningTimesLeft.Text = "";
+            }
+            else
+            {
+                m_WarningTimesLeft.Text = (Application.Current.Resources["ids_TrialTimesLeft"] as string) + TaskSetting.GetRegisterRemainTimes();
+            }
         }
 
     }
