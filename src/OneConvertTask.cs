@@ -74,8 +74,10 @@ namespace PwConverter
                 Directory.CreateDirectory(TaskSetting.GetOutputPath());
             }
             // The session handle is taken from the Convert_TranscodeInit callback, not from this
-            // return value.
+            // return value. The task is Running from here on, so a Schedule or a delete before
+            // Convert_TranscodeStart arrives sees it as started.
             MediaConvert_Start(System.Runtime.InteropServices.GCHandle.ToIntPtr(m_gch), m_pfunc, ref m_TaskContext);
+            m_State = "Running";
             m_log.Show("Task Start: " + FileName);
             return true;
         }
