@@ -163,11 +163,11 @@ namespace PwConverter
         /// Only the page being left is animated here, and m_WhoIsActive is updated at once. The
         /// matching _EndChanged handler hides that page and then shows the new one from
         /// m_WhoIsActive. If the new index is chosen again mid-animation, the first check returns
-        /// and the pending switch still finishes.
+        /// and the pending switch still finishes. A cleared selection (-1) keeps the current page.
         /// </summary>
         private void NavList_SelectionChanged(int _index)
         {
-            if (m_WhoIsActive == _index)
+            if (m_WhoIsActive == _index || _index < 0)
             {
                 return;
             }

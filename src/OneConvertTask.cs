@@ -51,8 +51,8 @@ namespace PwConverter
             m_hConvert = IntPtr.Zero;
 
             // The handle gives the library an opaque pointer that Callback turns back into this
-            // instance.
-            m_gch = System.Runtime.InteropServices.GCHandle.Alloc(this);
+            // instance. It is weak, so a task that is no longer listed can be finalized.
+            m_gch = System.Runtime.InteropServices.GCHandle.Alloc(this, System.Runtime.InteropServices.GCHandleType.Weak);
             m_TaskList = _tasklist;
             m_log = _log;
         }
@@ -208,9 +208,9 @@ namespace PwConverter
                     break;
 
                 case "Convert_Transcoding":
-                    // The param is percent text read with the current culture: "42.5" gives 42.5
+                    // The param is percent text read with the invariant culture: "42.5" gives 42.5
                     // and shows "42.5%". Non-numeric text throws on the UI thread.
-                    PbValue = Convert.ToDouble(param);
+                    PbValue = Convert.ToDouble(param, System.Globalization.CultureInfo.InvariantCulture);
                     PbValuetxt = PbValue.ToString()+"%";
                     break;
 
