@@ -11,7 +11,7 @@ namespace PwConverter
     /// </summary>
     public class OneConvertTask : System.ComponentModel.INotifyPropertyChanged
     {
-        public static readonly int MAXCOUVERTTASK = 1;
+        public static readonly int MAXCONVERTTASK = 1;
 
         /// <summary>
         /// The callback uses Cdecl and the imports use StdCall. Each must match the library's own

@@ -203,7 +203,7 @@ namespace PwConverter
         }
         /// <summary>
         /// Starts at most one task per call: the first Waiting task in list order, and only while
-        /// fewer than MAXCOUVERTTASK tasks are Running. Callers run this after each add and each
+        /// fewer than MAXCONVERTTASK tasks are Running. Callers run this after each add and each
         /// single delete to keep the queue moving.
         /// </summary>
         public void Schedule()
@@ -221,12 +221,12 @@ namespace PwConverter
                     runcount++;
                     // Stopping the scan early is enough, since reaching the limit already rules
                     // out starting anything.
-                    if (runcount >= OneConvertTask.MAXCOUVERTTASK)
+                    if (runcount >= OneConvertTask.MAXCONVERTTASK)
                         break;
                 }
             }
 
-            if(newtask != null && runcount < OneConvertTask.MAXCOUVERTTASK)
+            if(newtask != null && runcount < OneConvertTask.MAXCONVERTTASK)
             {
                 newtask.StartConvert();
             }

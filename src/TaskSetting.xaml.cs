@@ -19,7 +19,7 @@ namespace PwConverter
         /// GetMediaFormatSetting reads these values later, so they must be saved before a task is
         /// built.
         /// </summary>
-        private void prepare_out_foramt()
+        private void prepare_out_format()
         {
             if(0 == Properties.Settings.Default.SettingOutFormat)
             {
@@ -69,7 +69,7 @@ namespace PwConverter
 
             myOutputDir_TextBox.Text = Properties.Settings.Default.SettingOutdir;
 
-            prepare_out_foramt();
+            prepare_out_format();
 
             // Each construction of this control uses up one trial run. Zero stays at zero, and the
             // registered value of -1 is never decremented, because only positive counts are
@@ -301,7 +301,7 @@ namespace PwConverter
 
         /// <summary>
         /// Both checks run against the radio buttons' state after the click. The index is then
-        /// saved through prepare_out_foramt.
+        /// saved through prepare_out_format.
         /// </summary>
         private void myOutputFormat_Click(object sender, RoutedEventArgs e)
         {
@@ -313,7 +313,7 @@ namespace PwConverter
             {
                 Properties.Settings.Default.SettingOutFormat = 1;
             }
-            prepare_out_foramt();
+            prepare_out_format();
         }
     }
 }
