@@ -94,7 +94,7 @@ namespace PwConverter
             // finish, it returns false and logs nothing.
             if (IntPtr.Zero != m_hConvert)
             {
-                bRet = MediaConvert_Stop(m_hConvert);
+                MediaConvert_Stop(m_hConvert);
                 m_hConvert = IntPtr.Zero;
                 bRet = true;
                 m_log.Show("Task Stop: " + FileName);

@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using Microsoft.Win32;
 using System.Collections.ObjectModel;
-using System.Collections.ObjectModel;
 
 namespace PwConverter
 {
@@ -120,8 +119,6 @@ namespace PwConverter
             {
                 foreach (string fileName in dlg.FileNames)
                 {
-                    string _extEnsionName = System.IO.Path.GetExtension(fileName).ToLower();
-
                     // The same file name is passed for both path arguments of the task.
                     OneConvertTask task = new OneVideoConvertTask(this, m_log, fileName, fileName);
 

@@ -93,10 +93,9 @@ namespace PwConverter
         /// </summary>
         public static void string2int16(string str, ref UInt16[] int16buf)
         {
-            char[] bytebuf = str.ToCharArray();
             for (int i = 0; i < str.Length; i++)
             {
-                int16buf[i] = (UInt16)(bytebuf[i]);
+                int16buf[i] = str[i];
             }
 
         }
@@ -197,7 +196,7 @@ namespace PwConverter
             {
                 File.Create(_path + "\\PwConverter.txt").Close();
                 File.Delete(_path + "\\PwConverter.txt");
-            }catch(Exception ex)
+            }catch(Exception)
             {
                 System.Windows.MessageBox.Show(Application.Current.Resources["ids_Message_AdminRight"] as string);
                 return false;
@@ -289,8 +288,7 @@ namespace PwConverter
         private void myOutputDir_Button_Click(object sender, RoutedEventArgs e)
         {
             System.Windows.Forms.FolderBrowserDialog dialog = new System.Windows.Forms.FolderBrowserDialog();
-            System.Windows.Forms.DialogResult dr;
-            if ((dr = dialog.ShowDialog()) == System.Windows.Forms.DialogResult.OK)
+            if (dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
                 if (SetOutputPath(dialog.SelectedPath))
                 {
